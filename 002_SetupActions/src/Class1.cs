@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.Remoting;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace SetupActions
+{
+    /// <summary>
+    /// Deriving from MarshalByRefObject makes remote callers run ShutdownApp inside this process.
+    /// </summary>
+    public class RemotingClass : MarshalByRefObject
+    {
+
+        public RemotingClass() { }
+
+        public void ShutdownApp()
+        {
+            try
+            {
+                // This timer causes the DelayedShutdownApp method to be invoked after 5s
+                // We don't need to keep a reference to the timer since we just want it to run once and forget it
+                System.Threading.Timer PostFinishTimer = new System.Threading.Timer(DelayedShutdownApp, this, 5000, Timeout.Infinite);
+            }
+            catch
+            {
+            }
+        }
+
+        public void DelayedShutdownApp(object stateInfo)
+        {
+            Application.Exit();
+        }
+    }
+    public class SetupActions
+    {
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            if (args.Length == 0)
+                return;
+
+            switch (args[0])
+            {
+                case "StopRunningInstance":
+                    // With no process name given, nothing is stopped.
+                    if (args.Length > 1)
+                        StopRunningInstance(args[1]);
+                    
+                    break;
+
+                default:
+                    return;
+            }
+        }
+
+        public static void StopRunningInstance(string processName)
+        {
+            try
+            {
+                // The name is matched without the ".exe" extension.
+                Process[] nameFilter = Process.GetProcessesByName(processName);
+
+                if (nameFilter == null || nameFilter.Length == 0)
+                    return;
+
+                // Any exception, such as a copy that has already exited or access being denied,
+                // leaves the catch below and skips every remaining copy.
+                foreach (Process process in nameFilter)
+                {
+                    // Kill only requests termination, so the wait makes sure each copy has really
+                    // ended before the next one is handled and before setup continues.
+                    process.Kill();
+                    process.WaitForExit();
+                    process.Close();
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+}
