@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 using System.Security;
 
 /// <summary>
-/// Declares the native C runtime frexp, bound as an unmanaged method with its return value
-/// unchanged.
+/// Declares the native C runtime frexp, bound through P/Invoke to msvcrt (Mono maps it to the
+/// C library) with its return value unchanged.
 /// </summary>
 internal static class Module
 {
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double frexp(double p0, int* p1);
 }

@@ -56,6 +56,7 @@ namespace Dranelix
 			}
 			catch(Exception)
 			{
+				IncludeChars=defaultIncludeChars;
 			}
 
 			// Each setting keeps the default assigned above when its key is absent from the
@@ -70,8 +71,9 @@ namespace Dranelix
 		
 		public const string defaultIncludeChars="A-Z;a-z;0-9;Ä;ä;Ö;ö;Ü;ü;ß;-;!;€;$;?";
 		/// <summary>
-		/// Starts as the default string, but the limit strings stay null until the IncludeChars
-		/// setter runs; if the setting is missing, IsCharIncluded would dereference null.
+		/// Starts as the default string; the static constructor always runs the IncludeChars setter
+		/// (with the setting, or with the default when the setting is malformed), which fills the
+		/// limit strings that IsCharIncluded reads.
 		/// </summary>
 		protected static string includedChars=defaultIncludeChars; 
 		protected static string includedCharsLowerLimit=null;
@@ -204,7 +206,7 @@ namespace Dranelix
 									c1=trimmedValue[l+2];
 									// A range is the last entry only when exactly 3 chars remain;
 									// otherwise the next char must be ';'.
-									if(leftCharCount>3) // if the ';' missing at end of expression
+									if(trimmedValue.Length-l>3) // if the ';' missing at end of expression
 										if(trimmedValue[l+3]!=';')
 											throw new ApplicationException(Helpers.GetString("ConfigError_IncludeChars_Sequence", new object[]{l+2}));
 									// Jumping 4 past the end of a final range still ends the loop,
@@ -756,8 +758,8 @@ namespace Dranelix
 			// A_(123) = (yn - xn)/(1-0.5) with xn and yn n=1,2,3 the 3 dimensional x,y as defined above
 			
 			double ah=CombineA( pComm - unknownTokenProbability, pSpam - unknownTokenProbability );
-			double ac=CombineA( pSpam - unknownTokenProbability, pHam - unknownTokenProbability );
-			double aspam=CombineA( pHam - unknownTokenProbability, pComm - unknownTokenProbability );
+			double ac=CombineA( pHam - unknownTokenProbability, pComm - unknownTokenProbability );
+			double aspam=CombineA( pSpam - unknownTokenProbability, pHam - unknownTokenProbability );
 
 			// constrain to within the unit cube, if the distance from origin to 
 			// the spam-detection-field is larger then 1.0

@@ -97,7 +97,7 @@ namespace Dranelix
 			}
 		}
 		/// <summary>
-		/// Calls a public static DoesFilterClassCare(string) on the type. If the method is missing
+		/// Calls a static DoesFilterClassCare(string), public or not, on the type. If the method is missing
 		/// or throws, the type counts as not caring.
 		/// </summary>
 		private static bool DoesFilterClassCare (Type filterType, string header) {
@@ -105,9 +105,9 @@ namespace Dranelix
 				return (
 					(bool)filterType.InvokeMember (
 						"DoesFilterClassCare", 
-						BindingFlags.CreateInstance |
 						BindingFlags.InvokeMethod |
 						BindingFlags.Public |
+						BindingFlags.NonPublic |
 						BindingFlags.Static,
 						null, null, new object[] {header}));
 			}
