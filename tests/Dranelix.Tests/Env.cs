@@ -26,6 +26,9 @@ namespace Dranelix.Tests
 		{
 			Helpers.InitialzeResMgr(null, "Dranelix.Strings", typeof(Classifier).Assembly);
 			Server = new TestServer();
+			// as in Dranelix.exe.config; the program's settings store wins over the config file,
+			// which Mono may read as empty on a pool thread of the test runner's domain
+			AppSettings.Settings["ConnectionFilters"] = "Dranelix.LocalFileRedirectionFilter, Dranelix.GoogleConnectionFilter";
 			AppSettings.Settings["GoogleDomains"] = "127.0.0.1:" + Server.Port;
 			AppSettings.Settings["ProxyPort"] = "0";
 			Proxy = new ProxyListener();
@@ -155,7 +158,6 @@ namespace Dranelix.Tests
 		{
 			AppDomainSetup setup = new AppDomainSetup();
 			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
-			setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 			AppDomain domain = AppDomain.CreateDomain("isolated", null, setup);
 			try
 			{
