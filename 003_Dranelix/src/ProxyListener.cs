@@ -218,7 +218,8 @@ namespace Dranelix
 				string contentLength = HTTPUtility.GetHeaderValue(header, "Content-Length:");
 				requestBodyBytesLeft = (contentLength == null ? 0 : long.Parse(contentLength));
 				ClientSocketInfo csi = ssi.BeginClientConnect(new AsyncCallback(ConnectCallback), false);
-				csi.BeginSend(new AsyncCallback(ServerSendCallback), ssi.TransformedHeaderAsBytes, ssi.TransformedHeaderAsBytes.Length);
+				byte[] requestHeader = ssi.TransformedHeaderAsBytes;
+				csi.BeginSend(new AsyncCallback(ServerSendCallback), requestHeader, requestHeader.Length);
 				if (requestBodyBytesLeft <= 0)
 					RequestBodyComplete();
 			}
@@ -280,7 +281,8 @@ namespace Dranelix
 							LogMgr.Log(csi.TransformedHeader, LogMgr.LogLevel.ProxyLevelHeaders);
 							if (filter != null)
 								csi.TransformedHeader = filter.SpoolReplyHeader(csi.TransformedHeader);
-							ssi.BeginSend(new AsyncCallback(BrowserSendCallback), csi.TransformedHeaderAsBytes, csi.TransformedHeaderAsBytes.Length);
+							byte[] replyHeader = csi.TransformedHeaderAsBytes;
+							ssi.BeginSend(new AsyncCallback(BrowserSendCallback), replyHeader, replyHeader.Length);
 						}
 						if (csi.IsBodyPartInReceiveBuffer)
 						{
