@@ -12,6 +12,9 @@ namespace SetupActions
     public class RemotingClass : MarshalByRefObject
     {
 
+        // Held here so that a garbage collection within the delay cannot collect the timer.
+        protected System.Threading.Timer PostFinishTimer;
+
         public RemotingClass() { }
 
         public void ShutdownApp()
@@ -19,8 +22,7 @@ namespace SetupActions
             try
             {
                 // This timer causes the DelayedShutdownApp method to be invoked after 5s
-                // We don't need to keep a reference to the timer since we just want it to run once and forget it
-                System.Threading.Timer PostFinishTimer = new System.Threading.Timer(DelayedShutdownApp, this, 5000, Timeout.Infinite);
+                PostFinishTimer = new System.Threading.Timer(DelayedShutdownApp, this, 5000, Timeout.Infinite);
             }
             catch
             {
@@ -64,15 +66,20 @@ namespace SetupActions
                 if (nameFilter == null || nameFilter.Length == 0)
                     return;
 
-                // Any exception, such as a copy that has already exited or access being denied,
-                // leaves the catch below and skips every remaining copy.
                 foreach (Process process in nameFilter)
                 {
                     // Kill only requests termination, so the wait makes sure each copy has really
                     // ended before the next one is handled and before setup continues.
-                    process.Kill();
-                    process.WaitForExit();
-                    process.Close();
+                    // A copy that has already exited or denies access is skipped, not the rest.
+                    try
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                        process.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             catch

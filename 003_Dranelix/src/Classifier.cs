@@ -44,9 +44,9 @@ namespace Dranelix
 			// IncludeChars is a string of the form "A-Z;a-z;0-9;Ä;ä;Ö;ö;Ü;ü;ß;-;!;€;$;?".
 			try
 			{
-				string includedChars=null;
-				// A malformed IncludeChars value throws inside the setter and is swallowed here,
-				// leaving the default character set in force.
+				string includedChars=defaultIncludeChars;
+				// An absent IncludeChars setting keeps the default; a malformed value throws inside
+				// the setter and is swallowed here, leaving the default character set in force.
 				if(Helpers.GetAppSettingString("IncludeChars",ref includedChars))
 				{
 					IncludeChars=includedChars;
@@ -72,8 +72,8 @@ namespace Dranelix
 		public const string defaultIncludeChars="A-Z;a-z;0-9;Ä;ä;Ö;ö;Ü;ü;ß;-;!;€;$;?";
 		/// <summary>
 		/// Starts as the default string; the static constructor always runs the IncludeChars setter
-		/// (with the setting, or with the default when the setting is malformed), which fills the
-		/// limit strings that IsCharIncluded reads.
+		/// (with the setting, or with the default when the setting is absent or malformed), which
+		/// fills the limit strings that IsCharIncluded reads.
 		/// </summary>
 		protected static string includedChars=defaultIncludeChars; 
 		protected static string includedCharsLowerLimit=null;

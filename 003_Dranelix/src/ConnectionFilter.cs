@@ -264,7 +264,8 @@ namespace Dranelix
 									encodingType = charset[1];
 								}
 							}
-							else {
+							else if (ct.IndexOf ('=') < 0) {
+								// other parameters such as "boundary=x" are no media type
 								content = ct.Trim ();
 							}
 						}

@@ -433,7 +433,7 @@ namespace Dranelix
 			// the next result has started), so the block is skipped.
 			if (tr_xxx_p.Valid && tr_xxx_p.startIdx < tr_nobr_end.endIdx)
 				return null;
-			string title = html.GetStrippedText(tr_a.endIdx + 1, tr_a_end.startIdx - tr_a.endIdx);
+			string title = html.GetStrippedText(tr_a.endIdx + 1, tr_a_end.startIdx - tr_a.endIdx - 1);
 			string url = attribMap["href"] as string;
 			string excerpt = html.GetStrippedText(tr_font.endIdx + 1, tr_font2.startIdx - tr_font.endIdx - 1);
 			TextRange trTitle = new TextRange(tr_a.endIdx + 1, tr_a_end.startIdx - 1);

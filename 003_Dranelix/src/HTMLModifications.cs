@@ -95,7 +95,10 @@ namespace Dranelix
 		protected void ApplyModifications()
 		{
 			// Edits apply in the order they were added. Each shifts the Offset of every later edit
-			// so its original Start maps into the current text.
+			// so its original Start maps into the current text. Edits added after an earlier call
+			// first get the shifts of the edits applied then.
+			for (int i = 0; i < numCalcedMods; i++)
+				AdjustOffsetsFor((HTMLModification)mods[i], i);
 			for (int i = numCalcedMods; i < mods.Count; i++)
 			{
 				HTMLModification hMod = (HTMLModification)mods[i];
@@ -160,7 +163,7 @@ namespace Dranelix
 						} 
 						else 
 						{
-							if (mod.Start > start && mod.Start + mod.Length - 1 < start)
+							if (mod.Start > start && mod.Start < start + length)
 								throw new ApplicationException("Other modifications already start within the range to delete!");
 						}
 					break;
@@ -315,9 +318,9 @@ namespace Dranelix
 			while (combinedAttribs.Length > 0)
 			{
 				int attribEndIdx = combinedAttribs.IndexOfAny(new char[]{' ', '\r', '\n', '\t', '='});
-				// The final token with no '=' or whitespace after it is dropped.
+				// The final token with no '=' or whitespace after it is a valueless attribute.
 				if (attribEndIdx < 0)
-					return;
+					attribEndIdx = combinedAttribs.Length;
 				string name = combinedAttribs.Substring(0, attribEndIdx).Trim().ToLower();
 				if (name.Length == 0)
 					return;

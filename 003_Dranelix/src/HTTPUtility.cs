@@ -59,7 +59,7 @@ namespace Dranelix
 			} 
 			else
 			{
-				if (uri[newUri.Length - 1] != '/')
+				if (newUri.Length == 0 || newUri[newUri.Length - 1] != '/')
 					newUri.Append('/');
 				newUri.Append(HttpUtility.UrlEncode(queryName));
 				newUri.Append('?');
@@ -208,7 +208,7 @@ namespace Dranelix
 					string[] cs = Helpers.RemoveEmpties(t.Split(new char[]{' ', '='}));
 					if (cs != null && cs.Length == 2)
 						encoding = cs[1];
-				} else
+				} else if (content == null)
 					content = t.Trim();
 		}
 

@@ -93,9 +93,9 @@ using System.Windows.Forms;
                     resp = req.EndGetResponse(ar) as HttpWebResponse;
                     Encoding enc = null;
                     try {
-                        // ContentEncoding is the transfer encoding header (such as gzip), often
-                        // empty, so this usually throws and the fallback charset is used.
-                        enc = Encoding.GetEncoding(resp.ContentEncoding);
+                        // The charset of the Content-Type header; without a usable one the
+                        // fallback charset is used.
+                        enc = Encoding.GetEncoding(resp.CharacterSet);
                     } catch {
                         enc = Encoding.GetEncoding("ISO-8859-1");
                     }

@@ -128,20 +128,22 @@ namespace Dranelix.Tests
 				Assert.Throws<ApplicationException>(() => IncludeCharsSetter.Set("ab;c")).Message);
 		}
 
-		[Fact]
-		public void Malformed_IncludeChars_setting_leaves_the_default_set_in_force()
+		static void ClassifyWithTheSettings()
 		{
-			string result = Isolated.Run(() =>
-			{
-				Isolated.Start();
-				Classifier c = Classifier.GetClassifier();
-				try { c.LoadData("missing.xml"); } catch (FileNotFoundException) { }
-				c.MarkAsCategory("http://casino.example/", "casino jackpot", Category.SPAM);
-				bool isExplicit;
-				Classify(c, "http://casino.example/", "casino jackpot", out isExplicit);
-				Isolated.Result(c.IsCharIncluded('#') + " " + c.IsCharIncluded('\u00e4') + " " + isExplicit);
-			}, "IncludeChars", "a-z;ab");
-			Assert.Equal("False True True", result);
+			Isolated.Start();
+			Classifier c = Classifier.GetClassifier();
+			try { c.LoadData("missing.xml"); } catch (FileNotFoundException) { }
+			c.MarkAsCategory("http://casino.example/", "casino jackpot", Category.SPAM);
+			bool isExplicit;
+			Classify(c, "http://casino.example/", "casino jackpot", out isExplicit);
+			Isolated.Result(c.IsCharIncluded('#') + " " + c.IsCharIncluded('\u00e4') + " " + isExplicit);
+		}
+
+		[Fact]
+		public void Absent_or_malformed_IncludeChars_setting_leaves_the_default_set_in_force()
+		{
+			Assert.Equal("False True True", Isolated.Run(ClassifyWithTheSettings));
+			Assert.Equal("False True True", Isolated.Run(ClassifyWithTheSettings, "IncludeChars", "a-z;ab"));
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -112,6 +113,32 @@ namespace Dranelix.Tests
 			Assert.Equal("true", AppSettings.Settings["showSpam"]);
 			Assert.Contains("FlagCat3.gif", page);
 			Assert.DoesNotContain("Dimmed", page);
+		}
+
+		[Fact]
+		public void Queued_edits_land_at_their_original_positions()
+		{
+			HTMLModifications html = new HTMLModifications("<p>one two three</p>");
+			html.Insert(3, "[", null);
+			Assert.Equal("<p>[one two three</p>", html.ModifiedHTML);
+			html.Insert(6, "]", null);
+			Assert.Equal("<p>[one] two three</p>", html.ModifiedHTML);
+			html.Insert(11, "|", null);
+			Assert.Throws<ApplicationException>(() => html.Delete(7, 9, null));
+		}
+
+		[Fact]
+		public void Changed_tag_keeps_its_attributes_and_content_type_is_the_media_type()
+		{
+			HTMLModifications html = new HTMLModifications("<input type=checkbox checked>");
+			Hashtable attribs = new Hashtable();
+			attribs["name"] = "x";
+			Assert.True(html.ChangeTag(0, "input", attribs, false));
+			Assert.Contains(" type=\"checkbox\"", html.ModifiedHTML);
+			Assert.Contains(" checked=\"True\"", html.ModifiedHTML);
+			string content, encoding;
+			HTTPUtility.GetContentType("HTTP/1.1 200 OK\r\nContent-Type: multipart/form-data; boundary=xyz\r\n\r\n", out content, out encoding);
+			Assert.Equal("multipart/form-data", content);
 		}
 
 		[Fact]
