@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build Dranelix.slnx -v q -nologo
-out=003_Dranelix/bin/Debug/net48
+out=Dranelix/bin/Debug/net48
 mono stubs/SearchStandIn/bin/Debug/net48/SearchStandIn.exe 8090 stubs &
 standin=$!
 trap 'kill $standin' EXIT
