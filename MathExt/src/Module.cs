@@ -9,5 +9,5 @@ internal static class Module
 {
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe double frexp(double p0, int* p1);
+    public static extern unsafe double frexp(double value, int* exponent);
 }

@@ -61,12 +61,12 @@ namespace SetupActions
             try
             {
                 // The name is matched without the ".exe" extension.
-                Process[] nameFilter = Process.GetProcessesByName(processName);
+                Process[] processes = Process.GetProcessesByName(processName);
 
-                if (nameFilter == null || nameFilter.Length == 0)
+                if (processes == null || processes.Length == 0)
                     return;
 
-                foreach (Process process in nameFilter)
+                foreach (Process process in processes)
                 {
                     // Kill only requests termination, so the wait makes sure each copy has really
                     // ended before the next one is handled and before setup continues.
