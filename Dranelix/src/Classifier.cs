@@ -172,9 +172,9 @@ namespace Dranelix
 					string trimmedValue=value.Trim();
 					// Checked after Trim, so only inner spaces fail; the reported index is
 					// relative to the trimmed string.
-					int SppaceIndex=trimmedValue.IndexOf(' ');
-					if(SppaceIndex>=0)
-						throw new ApplicationException(Helpers.GetString("ConfigError_IncludeChars_Space", new object[]{SppaceIndex}));
+					int spaceIndex=trimmedValue.IndexOf(' ');
+					if(spaceIndex>=0)
+						throw new ApplicationException(Helpers.GetString("ConfigError_IncludeChars_Space", new object[]{spaceIndex}));
 					int l=0;
 
 					do
@@ -468,18 +468,18 @@ namespace Dranelix
 					if(j>i) sb.Append(" ");
 					sb.Append(words[j]);
 				}	
-				bool Contained=false;
-				string Token=sb.ToString();
+				bool contained=false;
+				string newToken=sb.ToString();
 				// Linear scan keeps each token once per text, making the build quadratic in word
 				// count.
 				foreach(string token in alTokens)
-					if(token==Token) 
+					if(token==newToken) 
 					{
-						Contained=true;
+						contained=true;
 						break;
 					}
-				if(!Contained)
-					alTokens.Add(Token);
+				if(!contained)
+					alTokens.Add(newToken);
 			}
 		}
 		

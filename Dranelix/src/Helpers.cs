@@ -16,7 +16,7 @@ namespace Dranelix
 		/// Sets the thread UI culture as a side effect, so later lookups use ci. Until this runs,
 		/// GetString returns null.
 		/// </summary>
-		public static void InitialzeResMgr(CultureInfo ci, string baseName, Assembly assembly)
+		public static void InitializeResMgr(CultureInfo ci, string baseName, Assembly assembly)
 		{
 			if (ci == null)
 				ci = System.Threading.Thread.CurrentThread.CurrentCulture;

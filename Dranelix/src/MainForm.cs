@@ -31,7 +31,7 @@ namespace Dranelix
 		[STAThread]
 		static void Main()
 		{
-			Helpers.InitialzeResMgr(null, "Dranelix.Strings", null);
+			Helpers.InitializeResMgr(null, "Dranelix.Strings", null);
 			string settingsFile = Helpers.AssemblyDir + "AppSettings.xml";
 			string classifierFile = Helpers.AssemblyDir + "ClassifierConfig.xml";
 			if (File.Exists(settingsFile))

@@ -24,7 +24,7 @@ namespace Dranelix.Tests
 
 		static Env()
 		{
-			Helpers.InitialzeResMgr(null, "Dranelix.Strings", typeof(Classifier).Assembly);
+			Helpers.InitializeResMgr(null, "Dranelix.Strings", typeof(Classifier).Assembly);
 			Server = new TestServer();
 			// as in Dranelix.exe.config; the program's settings store wins over the config file,
 			// which Mono may read as empty on a pool thread of the test runner's domain
@@ -176,7 +176,7 @@ namespace Dranelix.Tests
 		/// </summary>
 		public static void Start()
 		{
-			Helpers.InitialzeResMgr(null, "Dranelix.Strings", typeof(Classifier).Assembly);
+			Helpers.InitializeResMgr(null, "Dranelix.Strings", typeof(Classifier).Assembly);
 			string[] settings = (string[])AppDomain.CurrentDomain.GetData("settings");
 			for (int i = 0; i < settings.Length; i += 2)
 				AppSettings.Settings[settings[i]] = settings[i + 1];
