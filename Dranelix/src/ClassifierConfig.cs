@@ -167,7 +167,7 @@ namespace Dranelix
 		/// </summary>
 		public static ClassifierConfig LoadData(string fileName)
 		{
-			ClassifierConfig cfgo = null;
+			ClassifierConfig config = null;
 
 			//Load the data from the imported config file
 			XmlSerializer serializer=new XmlSerializer(typeof(ClassifierConfig));
@@ -175,11 +175,11 @@ namespace Dranelix
 			{			
 				// A root element of another type yields null rather than an exception, and the
 				// classifier would then keep a null data set.
-				cfgo=serializer.Deserialize(reader) as ClassifierConfig;
+				config=serializer.Deserialize(reader) as ClassifierConfig;
 			}
 
 
-			return cfgo;
+			return config;
 		}
 
 

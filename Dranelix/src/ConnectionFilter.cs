@@ -32,9 +32,9 @@ namespace Dranelix
 				if (length < (array.Length * 2)) {
 					length = (array.Length * 2);
 				}
-				byte[] newArray = array;
+				byte[] oldArray = array;
 				array = new byte[length];
-				newArray.CopyTo (array, 0);
+				oldArray.CopyTo (array, 0);
 			}
 		}
 

@@ -395,13 +395,13 @@ namespace Dranelix
 			TextRange tr_table = html.FindStartTag("table", idx);
 			if (!tr_table.Valid && !tr_br.Valid)
 				return null;
-			TextRange tr_p;
+			TextRange tr_br_or_table;
 			if (tr_table.Valid && tr_br.Valid)
-				tr_p = (tr_table.startIdx < tr_br.startIdx ? tr_table : tr_br);
+				tr_br_or_table = (tr_table.startIdx < tr_br.startIdx ? tr_table : tr_br);
 			else if (tr_table.Valid)
-				tr_p = tr_table;
+				tr_br_or_table = tr_table;
 			else
-				tr_p = tr_br;
+				tr_br_or_table = tr_br;
 			TextRange tr_a = html.FindStartTag("a", idx);
 			if (!tr_a.Valid)
 				return null;
@@ -410,7 +410,7 @@ namespace Dranelix
 				return null;
 			// The first <br> or <table> after the anchor must come after </a>; otherwise the block
 			// is not taken as a result.
-			if (tr_p.startIdx < tr_a_end.endIdx)
+			if (tr_br_or_table.startIdx < tr_a_end.endIdx)
 				return null;
 			string tagName; string tagAttribs;
 			if (!html.AnalyzeTag(tr_a, out tagName, out tagAttribs))
@@ -419,7 +419,7 @@ namespace Dranelix
 			html.SplitAttribs(tagAttribs, out attribMap);
 			if (attribMap == null || !(attribMap["href"] is string))
 				return null;
-			TextRange tr_font = html.FindStartTag("font size=-1", tr_p.endIdx + 1);
+			TextRange tr_font = html.FindStartTag("font size=-1", tr_br_or_table.endIdx + 1);
 			if (!tr_font.Valid)
 				return null;
 			TextRange tr_font2 = html.FindStartTag("font color=#008000", tr_font.endIdx + 1);
@@ -428,10 +428,10 @@ namespace Dranelix
 			TextRange tr_nobr_end = html.FindEndTag("nobr", tr_font2.endIdx + 1);
 			if (!tr_nobr_end.Valid)
 				return null;
-			TextRange tr_xxx_p = html.FindStartTag("p", startIdx);
+			TextRange tr_next_p = html.FindStartTag("p", startIdx);
 			// A <p> before the closing </nobr> means the expected layout is broken (for example
 			// the next result has started), so the block is skipped.
-			if (tr_xxx_p.Valid && tr_xxx_p.startIdx < tr_nobr_end.endIdx)
+			if (tr_next_p.Valid && tr_next_p.startIdx < tr_nobr_end.endIdx)
 				return null;
 			string title = html.GetStrippedText(tr_a.endIdx + 1, tr_a_end.startIdx - tr_a.endIdx - 1);
 			string url = attribMap["href"] as string;
@@ -472,7 +472,7 @@ namespace Dranelix
 			// Collects only anchors with class "fl" that appear before the first <p> after
 			// startIdx. Bookmarks are numbered from 1, which the styling loop below depends on. If
 			// there is no such <p>, its startIdx decides the limit.
-			while (tr_a_.Valid && tr_a_.startIdx < tr_xxx_p.startIdx)
+			while (tr_a_.Valid && tr_a_.startIdx < tr_next_p.startIdx)
 			{
 				string tagName_; string tagAttribs_;
 				if (html.AnalyzeTag(tr_a_, out tagName_, out tagAttribs_))
@@ -644,35 +644,35 @@ namespace Dranelix
 				htmlNewStyles.Append(".UI2534251_FL_0:link{color:#b7b7b7}\n");
 				htmlNewStyles.Append(".UI2534251_FL_0:visited{color:#aa8cc5}\n");
 				htmlNewStyles.Append(".UI2534251_FL_0:active{color:#f88}\n");
-				Hashtable /*K=string,V=string*/ attribsMap2 = new Hashtable();
-				attribsMap2["class"] = "UI2534251_T_0";
-				Hashtable /*K=string,V=string*/ attribsMap3 = new Hashtable();
+				Hashtable /*K=string,V=string*/ dimmedTitleAttribs = new Hashtable();
+				dimmedTitleAttribs["class"] = "UI2534251_T_0";
+				Hashtable /*K=string,V=string*/ titleAttribs = new Hashtable();
 				if (OpenResultsInNewWindow)
 				{
-					attribsMap2["target"] = "_blank";
-					attribsMap3["target"] = "_blank";
+					dimmedTitleAttribs["target"] = "_blank";
+					titleAttribs["target"] = "_blank";
 				}
-				Hashtable /*K=string,V=string*/ attribsMap4 = new Hashtable();
-				attribsMap4["class"] = "UI2534251_FL_0";
-				Hashtable /*K=string,V=string*/ attribsMap5 = new Hashtable();
+				Hashtable /*K=string,V=string*/ dimmedExtraLinkAttribs = new Hashtable();
+				dimmedExtraLinkAttribs["class"] = "UI2534251_FL_0";
+				Hashtable /*K=string,V=string*/ extraLinkAttribs = new Hashtable();
 				if (OpenResultsInNewWindow)
 				{
-					attribsMap4["target"] = "_blank";
-					attribsMap5["target"] = "_blank";
+					dimmedExtraLinkAttribs["target"] = "_blank";
+					extraLinkAttribs["target"] = "_blank";
 				}
-				Hashtable /*K=string,V=string*/ attribsMap6 = new Hashtable();
-				attribsMap6["color"] = "#808080";
-				Hashtable /*K=string,V=string*/ attribsMap7 = new Hashtable();
-				attribsMap7["color"] = "#80BF80";
+				Hashtable /*K=string,V=string*/ dimmedExcerptAttribs = new Hashtable();
+				dimmedExcerptAttribs["color"] = "#808080";
+				Hashtable /*K=string,V=string*/ dimmedUrlAttribs = new Hashtable();
+				dimmedUrlAttribs["color"] = "#80BF80";
 
 				foreach (SearchEngineResult ser in sers)
 				{
-					bool exp; double probability; string extCmt;
-					Classifier.Category category = ser.GetCategory(out exp, out probability, out extCmt);
+					bool isExplicit; double probability; string info;
+					Classifier.Category category = ser.GetCategory(out isExplicit, out probability, out info);
 					// The category name plus "_EXP" must match the suffix of a fragment key
 					// registered in the static constructor; a category without a fragment gives
 					// null from GetHTMLFragment.
-					string strCategory = category.ToString() + (exp ? "_EXP" : "");
+					string strCategory = category.ToString() + (isExplicit ? "_EXP" : "");
 					bool isDimmed = (category == Classifier.Category.HAM && !ShowHam
 						|| category == Classifier.Category.SPAM && !ShowSpam
 						|| category == Classifier.Category.COMM && !ShowComm);
@@ -688,7 +688,7 @@ namespace Dranelix
 						{
 							// Insertion 0 is the flag tooltip and insertion 1 is the image-name
 							// suffix, so "Dimmed" selects the faded icon files.
-							html.Insert(posBegin, GetHTMLFragment("SearchResultUIBodyBegin_" + strCategory, extCmt, strDimmed), null);
+							html.Insert(posBegin, GetHTMLFragment("SearchResultUIBodyBegin_" + strCategory, info, strDimmed), null);
 						}
 					}
 
@@ -701,20 +701,20 @@ namespace Dranelix
 					if (isDimmed)
 					{
 						if (pos_A1 >= 0)
-							html.ChangeTag(pos_A1, "a", attribsMap2, false);
+							html.ChangeTag(pos_A1, "a", dimmedTitleAttribs, false);
 						int pos_FONT1 = html.GetBookmarkPos("SE_UI_FONT1_" + ser.GetHashCode());
 						if (pos_FONT1 >= 0)
-							html.ChangeTag(pos_FONT1, "font", attribsMap6, false);
+							html.ChangeTag(pos_FONT1, "font", dimmedExcerptAttribs, false);
 						int pos_FONT2 = html.GetBookmarkPos("SE_UI_FONT2_" + ser.GetHashCode());
 						if (pos_FONT2 >= 0)
-							html.ChangeTag(pos_FONT2, "font", attribsMap7, false);
+							html.ChangeTag(pos_FONT2, "font", dimmedUrlAttribs, false);
 						int pos;
 						int i = 1;
 						// Walks the AX_1, AX_2, ... bookmarks until the first missing one, so
 						// numbering must have no gaps.
 						while ((pos = html.GetBookmarkPos("SE_UI_AX_" + i + "_" + ser.GetHashCode())) >= 0)
 						{
-							html.ChangeTag(pos, "a", attribsMap4, false);
+							html.ChangeTag(pos, "a", dimmedExtraLinkAttribs, false);
 							i++;
 						}
 						extraLinksClass = "UI2534251_FL_0";
@@ -724,12 +724,12 @@ namespace Dranelix
 						if (OpenResultsInNewWindow)
 						{
 							if (pos_A1 >= 0)
-								html.ChangeTag(pos_A1, "a", attribsMap3, false);
+								html.ChangeTag(pos_A1, "a", titleAttribs, false);
 							int pos;
 							int i = 1;
 							while ((pos = html.GetBookmarkPos("SE_UI_AX_" + i + "_" + ser.GetHashCode())) >= 0)
 							{
-								html.ChangeTag(pos, "a", attribsMap5, false);
+								html.ChangeTag(pos, "a", extraLinkAttribs, false);
 								i++;
 							}
 						}

@@ -45,16 +45,16 @@ namespace Dranelix
 			if (uri == null)
 				return null;
 			StringBuilder newUri = new StringBuilder(uri.Trim());
-			int idx1 = uri.LastIndexOf('&');
-			int idx2 = uri.IndexOf('?');
-			if (idx1 >= 0)
+			int ampIdx = uri.LastIndexOf('&');
+			int queryIdx = uri.IndexOf('?');
+			if (ampIdx >= 0)
 			{
-				if (idx1 < newUri.Length - 1)
+				if (ampIdx < newUri.Length - 1)
 					newUri.Append('&');
 			} 
-			else if (idx2 >= 0)
+			else if (queryIdx >= 0)
 			{
-				if (idx2 < newUri.Length - 1)
+				if (queryIdx < newUri.Length - 1)
 					newUri.Append('&');
 			} 
 			else
@@ -77,23 +77,23 @@ namespace Dranelix
 		public static bool RemoveArgumentFromURI(ref string uri, string queryName, string argumentName, out string argumentValue)
 		{
 			argumentValue = null;
-			int idx1 = uri.IndexOf('?');
-			if (idx1 < 0)
+			int queryIdx = uri.IndexOf('?');
+			if (queryIdx < 0)
 				return false;
 			string urlEncodedArgName = HttpUtility.UrlEncode(argumentName) + "=";
-			int idx4 = uri.LastIndexOf(urlEncodedArgName);
-			if (idx4 <= idx1)
+			int argIdx = uri.LastIndexOf(urlEncodedArgName);
+			if (argIdx <= queryIdx)
 				return false;
             string queryRemoveString = '/' + HttpUtility.UrlEncode(queryName) + '?';
-			int idx2 = uri.LastIndexOf(queryRemoveString, idx4);
+			int queryRemoveIdx = uri.LastIndexOf(queryRemoveString, argIdx);
 			string uriToUse = null;
-			if (idx2 >= 0)
-				uriToUse = uri.Substring(0, idx2); 
-			else if (uri[idx4 - 1] == '?')
-				uriToUse = uri.Substring(0, idx4);
+			if (queryRemoveIdx >= 0)
+				uriToUse = uri.Substring(0, queryRemoveIdx); 
+			else if (uri[argIdx - 1] == '?')
+				uriToUse = uri.Substring(0, argIdx);
 			else
-				uriToUse = uri.Substring(0, idx4 - 1);
-			argumentValue = uri.Substring(idx4 + urlEncodedArgName.Length);
+				uriToUse = uri.Substring(0, argIdx - 1);
+			argumentValue = uri.Substring(argIdx + urlEncodedArgName.Length);
 			argumentValue = HttpUtility.UrlDecode(argumentValue);
 			uri = uriToUse;
 			return true;

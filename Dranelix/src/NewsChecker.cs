@@ -128,28 +128,28 @@ using System.Windows.Forms;
                     if (url.Length == 0 || title.Length == 0)
                         throw new ApplicationException("<newsinfo> tag misses one or more required attributes!");
 
-                    long nId = long.MinValue;
+                    long id = long.MinValue;
                     try {
-                        nId = long.Parse(newsId);
+                        id = long.Parse(newsId);
                     } catch {
                         throw new ApplicationException("newsid attribute is invalid!");
                     }
 
                     // A stored value that cannot be parsed throws and is swallowed below, so no
                     // news is ever shown until that setting is changed.
-                    string nIdStr = AppSettings.Settings["lastNewsId"];
-                    long ln = long.MinValue;
-                    if (nIdStr != null)
-                        ln = long.Parse(nIdStr);
+                    string lastIdStr = AppSettings.Settings["lastNewsId"];
+                    long lastId = long.MinValue;
+                    if (lastIdStr != null)
+                        lastId = long.Parse(lastIdStr);
                     // Only a newer id shows news. A stored long.MaxValue lets any id through, and
                     // an incoming long.MaxValue is stored as long.MinValue, so after it any later
                     // id counts as newer, e.g. MaxValue, then 5, gives 5 > MinValue.
-                    if ((nId > ln) || (ln == long.MaxValue)) {
-                        if (nId == long.MaxValue)
-                            ln = long.MinValue;
+                    if ((id > lastId) || (lastId == long.MaxValue)) {
+                        if (id == long.MaxValue)
+                            lastId = long.MinValue;
                         else
-                            ln = nId;
-                        AppSettings.Settings["lastNewsId"] = ln.ToString();
+                            lastId = id;
+                        AppSettings.Settings["lastNewsId"] = lastId.ToString();
                         AppSettings.Settings["showInfo"] = "true";
                         AppSettings.Settings["infoURL"] = url;
                         AppSettings.Settings["infoURLTitle"] = title;
