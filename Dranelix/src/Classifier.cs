@@ -301,7 +301,7 @@ namespace Dranelix
 		public Category GetCategory(string url,string text, out bool isExplicit, out double prob, out string info)
 	{
 			info="";
-			int explicitHash=0;
+			int explicitHash;
 		if(url==null)
 		{
 			throw new ArgumentNullException("url");
@@ -354,7 +354,6 @@ namespace Dranelix
 		{
 			case Category.HAM:
 			{
-				explicitHash=0;
 				// Any existing mark is undone first, so token counts reflect each url only once;
 				// with the text unchanged the old tokens come off exactly.
 				if(GetExplicitSpamHash(url,out explicitHash)) MarkAsNeutral(url, text);
@@ -373,7 +372,6 @@ namespace Dranelix
 			
 			case Category.SPAM:
 			{
-				explicitHash=0;
 				if(GetExplicitHamHash(url,out explicitHash)) MarkAsNeutral(url, text);
 				else if(GetExplicitCommHash(url,out explicitHash)) MarkAsNeutral(url, text);
 				else if(GetExplicitSpamHash(url,out explicitHash)) 
@@ -388,7 +386,6 @@ namespace Dranelix
 
 			case Category.COMM:
 			{
-				explicitHash=0;
 				if(GetExplicitHamHash(url,out explicitHash)) MarkAsNeutral(url, text);
 				else if(GetExplicitSpamHash(url,out explicitHash)) MarkAsNeutral(url, text);
 				else if(GetExplicitCommHash(url,out explicitHash)) 
@@ -415,7 +412,7 @@ namespace Dranelix
 		}
 		
 		string normalizedText=NormalizeString(url+" "+text);
-		int currentHash=(normalizedText).GetHashCode();
+		int currentHash=normalizedText.GetHashCode();
 		int explicitHash;
 
 		if(GetExplicitHamHash(url,out explicitHash))
@@ -444,9 +441,6 @@ namespace Dranelix
 
 		protected string [] CreateTokenList(string normalizedText)
 	{
-		// Only one classifier type exists, so the type is read but not used to choose.
-		classifierType type=classifier2Use;
-
 		return CreateTokenListMrR(normalizedText);
 	}
 
@@ -537,8 +531,6 @@ namespace Dranelix
 
 		protected double CalcTokenCatAProbability(string token,Hashtable catATokens, int numCatAs, Hashtable catBTokens, int numCatBs)
 		{
-				classifierType type=classifier2Use;
-
 				return CalcTokenCatAProbabilityMrR(token,catATokens,numCatAs,catBTokens,numCatBs);
 		}
 
@@ -691,8 +683,6 @@ namespace Dranelix
 
 		protected double CalcCombinedProb(double[] probs,int significantProbCount)
 		{
-			classifierType classifier=Classifier.classifier2Use;
-
 			return CalcCombinedProbC2(probs,significantProbCount);
 		}
 

@@ -155,8 +155,7 @@ namespace Dranelix
 						}
 					}
 				}
-				ConnectionFilter newFilter = CreateFilter (filterType, ref header);
-				return newFilter;
+				return CreateFilter (filterType, ref header);
 			}
 		}
 		public static void RemoveFilter (ConnectionFilter filter) {

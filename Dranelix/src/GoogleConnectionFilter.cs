@@ -390,9 +390,8 @@ namespace Dranelix
 		/// </summary>
 		protected SearchEngineResult ParseSEResult(HTMLModifications html, int startIdx)
 		{
-			int idx = startIdx;
-			TextRange tr_br = html.FindStartTag("br", idx);
-			TextRange tr_table = html.FindStartTag("table", idx);
+			TextRange tr_br = html.FindStartTag("br", startIdx);
+			TextRange tr_table = html.FindStartTag("table", startIdx);
 			if (!tr_table.Valid && !tr_br.Valid)
 				return null;
 			TextRange tr_br_or_table;
@@ -402,7 +401,7 @@ namespace Dranelix
 				tr_br_or_table = tr_table;
 			else
 				tr_br_or_table = tr_br;
-			TextRange tr_a = html.FindStartTag("a", idx);
+			TextRange tr_a = html.FindStartTag("a", startIdx);
 			if (!tr_a.Valid)
 				return null;
 			TextRange tr_a_end = html.FindEndTag("a", tr_a.endIdx);

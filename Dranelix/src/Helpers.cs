@@ -45,7 +45,7 @@ namespace Dranelix
 			StringBuilder rawRes;
 			try
 			{
-				return String.Format(rm.GetString(resourceName), args);
+				return String.Format(str, args);
 			}
 			catch
 			{

@@ -49,11 +49,11 @@ namespace Dranelix
 		static LogMgr()
 		{
 			// Read which log levels to read at start up
-			Helpers.GetAppSettingInt("MaxScreenLogLines", ref(maxScreenLogLines));
+			Helpers.GetAppSettingInt("MaxScreenLogLines", ref maxScreenLogLines);
 
-			Helpers.GetAppSettingString("LogFile", ref(logFileName));
-			Helpers.GetAppSettingLogLevel("logLevelFile", ref(logLevelFile));
-			Helpers.GetAppSettingLogLevel("logLevelScreen", ref(logLevelScreen));
+			Helpers.GetAppSettingString("LogFile", ref logFileName);
+			Helpers.GetAppSettingLogLevel("logLevelFile", ref logLevelFile);
+			Helpers.GetAppSettingLogLevel("logLevelScreen", ref logLevelScreen);
 		}
 
     /// <summary>

@@ -53,9 +53,6 @@ using System.Text;
                     csi.Dispose();
                     csi = null;
                 }
-                // Redundant with the assignment above, but leaves filter null even when it was
-                // already null.
-                filter = null;
             }
             base.Dispose(disposing);
         }
@@ -129,7 +126,7 @@ using System.Text;
         public ClientSocketInfo BeginClientConnect(AsyncCallback connectCallback, bool isTunnel) {
             // Overwrites any earlier csi without disposing it; only the last one is disposed with
             // this object.
-            csi = new ClientSocketInfo(this, targetHost, targetPort, new AsyncCallback(connectCallback.Invoke), isTunnel);
+            csi = new ClientSocketInfo(this, targetHost, targetPort, connectCallback, isTunnel);
             return csi;
         }
 
