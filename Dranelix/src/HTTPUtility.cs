@@ -261,9 +261,9 @@ namespace Dranelix
 				return null;
 			string myHName = EOL + headerName.Trim();
 			int start = header.IndexOf(myHName);
-			// Assumes the header ends with CRLFCRLF; the last four characters are replaced.
+			// Assumes the header ends with EOH (CRLFCRLF), which is replaced.
 			if (start < 0) //not yet in there - add it
-				return header.Substring(0, header.Length - 4) + myHName + " " + newValue.Trim() + EOH;
+				return header.Substring(0, header.Length - EOH.Length) + myHName + " " + newValue.Trim() + EOH;
 			int eol = EndOfLinePos(header, start + myHName.Length);
 			if (eol < 0)
 				return null;

@@ -45,7 +45,7 @@ namespace Dranelix
 				return null;
 			}
 			localFilePath = requestedPath;
-			return new FileStream(localFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 8192, true);
+			return new FileStream(localFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, SocketInfo.RxTxBufferSize, true);
 		}
 
 		/// <summary>
