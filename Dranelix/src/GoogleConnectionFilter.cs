@@ -1,10 +1,8 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Web;
 using System.Collections;
-using System.Drawing.Imaging;
 
 namespace Dranelix
 {

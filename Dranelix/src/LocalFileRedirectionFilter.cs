@@ -1,9 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.Net.Sockets;
-using MathExt;
-using System.Net.Mail;
 
 namespace Dranelix
 {

@@ -4,8 +4,6 @@ using System.Net;
 using System.Text;
 using System.IO;
 using System.Collections;
-using System.Security;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 

@@ -1,7 +1,6 @@
 namespace Dranelix {
 using System;
 using System.Collections;
-using System.Windows.Forms;
 
 	/// <summary>
 	/// SearchEngine describes exactly one search engine variant. 
