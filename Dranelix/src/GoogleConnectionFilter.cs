@@ -337,7 +337,7 @@ namespace Dranelix
 			// Removes Accept-Encoding so the reply can be edited as plain text, and
 			// If-Modified-Since so a full page is returned instead of a 304.
 			string s = base.SpoolRequestHeader (header);
-			s = HTTPUtility.RemoveHeader(requestHeader, "Accept-Encoding:");
+			s = HTTPUtility.RemoveHeader(s, "Accept-Encoding:");
 			s = HTTPUtility.RemoveHeader(s, "If-Modified-Since:");
 			// Reset on every request; it holds the command taken out of the URI for
 			// ModifyDownloadedHTML.
