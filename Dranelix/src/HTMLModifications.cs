@@ -96,9 +96,9 @@ namespace Dranelix
 		{
 			// Edits apply in the order they were added. Each shifts the Offset of every later edit
 			// so its original Start maps into the current text. Edits added after an earlier call
-			// first get the shifts of the edits applied then.
+			// first get the shifts of the edits applied then; those already applied keep theirs.
 			for (int i = 0; i < numCalcedMods; i++)
-				AdjustOffsetsFor((HTMLModification)mods[i], i);
+				AdjustOffsetsFor((HTMLModification)mods[i], numCalcedMods);
 			for (int i = numCalcedMods; i < mods.Count; i++)
 			{
 				HTMLModification hMod = (HTMLModification)mods[i];
@@ -106,11 +106,11 @@ namespace Dranelix
 				{
 					case HTMLModification.TextAction.insert:
 						_modifiedHTML.Insert(hMod.Start + hMod.Offset, hMod.Text);
-						AdjustOffsetsFor(hMod, i);
+						AdjustOffsetsFor(hMod, i + 1);
 						break;
 					case HTMLModification.TextAction.delete:
 						_modifiedHTML.Remove(hMod.Start + hMod.Offset, hMod.Length);
-						AdjustOffsetsFor(hMod, i);
+						AdjustOffsetsFor(hMod, i + 1);
 						break;
 					default: //do nothing
 						break;
@@ -122,11 +122,11 @@ namespace Dranelix
 		/// <summary>
 		/// An insert at the same start shifts later edits after it, so two inserts at one position
 		/// appear in queue order. A delete only shifts edits starting after its start, since none
-		/// may start inside it.
+		/// may start inside it. Only the edits from firstIdx on are shifted.
 		/// </summary>
-		protected void AdjustOffsetsFor(HTMLModification mod, int modIdx)
+		protected void AdjustOffsetsFor(HTMLModification mod, int firstIdx)
 		{
-			for (int i = modIdx + 1; i < mods.Count; i++)
+			for (int i = firstIdx; i < mods.Count; i++)
 			{
 				HTMLModification otherMod = (HTMLModification)mods[i];
 				switch (mod.Action)
